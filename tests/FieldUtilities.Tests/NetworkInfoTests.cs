@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FieldUtilities.Tests
+{
+    /// <summary>
+    /// Runs NetworkInfo as on the device; the tests share the machine's key and lease folders, so
+    /// they stay in this one class and run one at a time.
+    /// </summary>
+    public class NetworkInfoTests : IDisposable
+    {
+        const string Project = "002_FieldUtilities/src/NetworkInfo";
+        const string KeysParent = "/var/lib/northwind";
+        const string Leases = "/var/lib/dhcp/dhclient.eth0.leases";
+
+        readonly string dir = Directory.CreateTempSubdirectory("networkinfo").FullName;
+
+        string Report => Path.Combine(dir, "MMS_Network_Info.txt");
+
+        public void Dispose() => Directory.Delete(dir, true);
+
+        string RunReport()
+        {
+            var (exitCode, output) = Tool.Run(Project, dir, null, $"originalpath={dir}/NetworkInfo.exe");
+            Assert.Equal(0, exitCode);
+            Assert.Equal(string.Empty, output);
+            return File.ReadAllText(Report);
+        }
+
+        [Fact]
+        public void WritesReportBesideOriginalPath()
+        {
+            string report = RunReport();
+
+            Assert.Matches(@"(?m)^GUID: ", report);
+            Assert.Contains($"Name: {IPGlobalProperties.GetIPGlobalProperties().HostName}\n", report);
+            Assert.Matches(@"(?m)^Uptime: \d+ days? \S", report);
+
+            var adapters = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(a => a.NetworkInterfaceType != NetworkInterfaceType.Loopback).ToList();
+            string[] blocks = report.Split("Wired Ethernet\n==============\n").Skip(1).ToArray();
+            Assert.NotEmpty(adapters);
+            Assert.Equal(adapters.Count, blocks.Length);
+            for (int i = 0; i < blocks.Length; i++)
+            {
+                foreach (var address in adapters[i].GetIPProperties().UnicastAddresses
+                             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork))
+                {
+                    Assert.Contains($"  IP Address .............................. : {address.Address}\n", blocks[i]);
+                }
+                string mac = string.Join(":", adapters[i].GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")));
+                Assert.Contains($"  Mac Address ............................. : {mac}\n", blocks[i]);
+                Assert.Matches(@"  Configuration \.+ : (DHCP|Static)\n", blocks[i]);
+            }
+        }
+
+        [Fact]
+        public void GuidComesFromUniqueInstallationOfKeyFile()
+        {
+            Assert.False(Directory.Exists(KeysParent), $"{KeysParent} belongs to this test");
+            try
+            {
+                Assert.Contains("GUID: \n", RunReport());
+
+                Directory.CreateDirectory(Path.Combine(KeysParent, "keys"));
+                File.WriteAllText(Path.Combine(KeysParent, "keys/server.dlsc"),
+                    "<License><UniqueInstallation><GUID>6f1c2a4e-0b7d-4c59-9e21-3a8d5f0c7b12</GUID></UniqueInstallation>" +
+                    "<Product><GUID>not-this-one</GUID></Product></License>");
+
+                Assert.Contains("GUID: 6f1c2a4e-0b7d-4c59-9e21-3a8d5f0c7b12\n", RunReport());
+            }
+            finally
+            {
+                if (Directory.Exists(KeysParent)) Directory.Delete(KeysParent, true);
+            }
+        }
+
+        [Fact]
+        public void ConfigurationIsDhcpOnlyWhenEth0HasALease()
+        {
+            byte[] saved = File.Exists(Leases) ? File.ReadAllBytes(Leases) : null;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Leases));
+                File.WriteAllText(Leases, "lease {\n  interface \"eth0\";\n  fixed-address 192.0.2.2;\n  option routers 192.0.2.1;\n}\n");
+                string dhcp = RunReport();
+                File.Delete(Leases);
+                string statik = RunReport();
+
+                Assert.Matches(@"Configuration \.+ : DHCP\n", dhcp);
+                Assert.DoesNotMatch(@"Configuration \.+ : Static", dhcp);
+                Assert.Matches(@"Configuration \.+ : Static\n", statik);
+                Assert.DoesNotMatch(@"Configuration \.+ : DHCP", statik);
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllBytes(Leases, saved);
+            }
+        }
+
+        [Fact]
+        public void WritesNothingWithoutOriginalPathFirst()
+        {
+            Assert.Equal((0, string.Empty), Tool.Run(Project, dir, null));
+            Assert.Equal((0, string.Empty), Tool.Run(Project, dir, null, $"path={dir}/NetworkInfo.exe"));
+            Assert.Equal((0, string.Empty), Tool.Run(Project, dir, null, "verbose", $"originalpath={dir}/NetworkInfo.exe"));
+
+            Assert.Empty(Directory.GetFiles(dir));
+        }
+
+        [Fact]
+        public void ReplacesReadOnlyReport()
+        {
+            File.WriteAllText(Report, "old report");
+            File.SetAttributes(Report, FileAttributes.ReadOnly);
+
+            string report = RunReport();
+
+            Assert.DoesNotContain("old report", report);
+            Assert.StartsWith("GUID: ", report);
+        }
+    }
+}
