@@ -103,6 +103,27 @@ namespace FieldUtilities.Tests
         }
 
         [Fact]
+        public void KeepsWhatWasWrittenWhenNmcliCannotRun()
+        {
+            const string Nmcli = "/usr/bin/nmcli";
+            Assert.Contains("Stand-in", File.ReadAllText(Nmcli));
+            UnixFileMode mode = File.GetUnixFileMode(Nmcli);
+            try
+            {
+                File.SetUnixFileMode(Nmcli, mode & ~(UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute));
+                var (exitCode, output) = Tool.Run(Project, dir, null, $"originalpath={dir}/NetworkInfo.exe");
+
+                Assert.Equal(0, exitCode);
+                Assert.Contains("Permission denied", output);
+                Assert.Matches(@"^GUID: .*\nName: .*\nUptime: .*\n\nWired Ethernet\n", File.ReadAllText(Report));
+            }
+            finally
+            {
+                File.SetUnixFileMode(Nmcli, mode);
+            }
+        }
+
+        [Fact]
         public void WritesNothingWithoutOriginalPathFirst()
         {
             Assert.Equal((0, string.Empty), Tool.Run(Project, dir, null));

@@ -46,18 +46,23 @@ namespace NetworkInfo
 			// the writers are closed.
 			Utils.KillWinProcesses();
 
-			CreateFileHandlers();
+			try
+			{
+				CreateFileHandlers();
 
-			WriteNetworkInfo();
+				WriteNetworkInfo();
+			}
+			finally
+			{
+				CloseFileHandlers();
 
-			CloseFileHandlers();
+				Utils.SafeKillWinProcess(Process.GetProcessesByName("process-USB"));
 
-			Utils.SafeKillWinProcess(Process.GetProcessesByName("process-USB"));
+				// Gives killed processes a second to exit before the apps are started again.
+				System.Threading.Thread.Sleep(1000);
 
-			// Gives killed processes a second to exit before the apps are started again.
-			System.Threading.Thread.Sleep(1000);
-
-			Utils.StartWinProcesses();
+				Utils.StartWinProcesses();
+			}
 		}
 
 		private static void NetworkInfoLinux(string[] args)
@@ -74,9 +79,14 @@ namespace NetworkInfo
 
 					CreateFileHandlers(filepath);
 
-					WriteNetworkInfo();
-
-					CloseFileHandlers();
+					try
+					{
+						WriteNetworkInfo();
+					}
+					finally
+					{
+						CloseFileHandlers();
+					}
 				}
 			}
 		}
@@ -298,7 +308,14 @@ namespace NetworkInfo
 		{
 			foreach (var fileWriter in FileWriters)
 			{
-				fileWriter.Close();
+				try
+				{
+					fileWriter.Close();
+				}
+				catch
+				{
+					// as in WriteToFiles, a drive that fails does not keep the others from being closed
+				}
 			}
 		}
 
