@@ -289,18 +289,17 @@ namespace NetworkInfo
 
 		private static void WriteToFiles(string str = "")
 		{
-			try
+			foreach (var fileWriter in FileWriters)
 			{
-				// One failing writer stops the loop, so later writers miss that line.
-				foreach (var fileWriter in FileWriters)
+				try
 				{
 					fileWriter.WriteLine(str);
 				}
-			}
-			catch 
-			{
-				// suppress writing exceptions as we do not want a single 
-				// problem writing to 
+				catch 
+				{
+					// suppress writing exceptions as we do not want a single 
+					// problem writing to one drive to stop the others
+				}
 			}
 		}
 
