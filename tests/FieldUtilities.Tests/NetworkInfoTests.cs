@@ -15,7 +15,6 @@ namespace FieldUtilities.Tests
     {
         const string Project = "002_FieldUtilities/src/NetworkInfo";
         const string KeysParent = "/var/lib/northwind";
-        const string Leases = "/var/lib/dhcp/dhclient.eth0.leases";
 
         readonly string dir = Directory.CreateTempSubdirectory("networkinfo").FullName;
 
@@ -80,25 +79,27 @@ namespace FieldUtilities.Tests
         }
 
         [Fact]
-        public void ConfigurationIsDhcpOnlyWhenEth0HasALease()
+        public void ConfigurationIsDhcpOnlyWhenTheAdapterHasALease()
         {
-            byte[] saved = File.Exists(Leases) ? File.ReadAllBytes(Leases) : null;
+            string adapter = NetworkInterface.GetAllNetworkInterfaces()
+                .First(a => a.NetworkInterfaceType != NetworkInterfaceType.Loopback).Name;
+            string leases = $"/var/lib/dhcp/dhclient.{adapter}.leases";
+            string FirstAdapter(string report) => report.Split("Wired Ethernet\n==============\n")[1];
+            byte[] saved = File.Exists(leases) ? File.ReadAllBytes(leases) : null;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Leases));
-                File.WriteAllText(Leases, "lease {\n  interface \"eth0\";\n  fixed-address 192.0.2.2;\n  option routers 192.0.2.1;\n}\n");
+                Directory.CreateDirectory(Path.GetDirectoryName(leases));
+                File.WriteAllText(leases, $"lease {{\n  interface \"{adapter}\";\n  fixed-address 192.0.2.2;\n  option routers 192.0.2.1;\n}}\n");
                 string dhcp = RunReport();
-                File.Delete(Leases);
+                File.Delete(leases);
                 string statik = RunReport();
 
-                Assert.Matches(@"Configuration \.+ : DHCP\n", dhcp);
-                Assert.DoesNotMatch(@"Configuration \.+ : Static", dhcp);
-                Assert.Matches(@"Configuration \.+ : Static\n", statik);
-                Assert.DoesNotMatch(@"Configuration \.+ : DHCP", statik);
+                Assert.Matches(@"Configuration \.+ : DHCP\n", FirstAdapter(dhcp));
+                Assert.Matches(@"Configuration \.+ : Static\n", FirstAdapter(statik));
             }
             finally
             {
-                if (saved != null) File.WriteAllBytes(Leases, saved);
+                if (saved != null) File.WriteAllBytes(leases, saved);
             }
         }
 

@@ -146,7 +146,7 @@ namespace NetworkInfo
 							WriteToFiles(string.Format("  DNS{0} .................................... : {1}", dnsCount, dns.ToString()));
 						}
 
-						WriteToFiles(string.Format("  Configuration ........................... : {0}", CheckDHCP(properties) ? "DHCP" : "Static"));
+						WriteToFiles(string.Format("  Configuration ........................... : {0}", CheckDHCP(properties, adapter.Name) ? "DHCP" : "Static"));
 						WriteToFiles();
 					}
 				}
@@ -209,7 +209,7 @@ namespace NetworkInfo
 			return uptime;
 		}
 
-		private static bool CheckDHCP(IPInterfaceProperties properties)
+		private static bool CheckDHCP(IPInterfaceProperties properties, string name)
 		{
 			bool result;
 			if (Utils.IsLinux)
@@ -218,7 +218,7 @@ namespace NetworkInfo
 				using (Process p = new Process())
 				{
 					// Redirect the output stream of the child process.
-					p.StartInfo = new ProcessStartInfo("/usr/bin/nmcli", "-t -f DHCP4 dev list iface eth0")
+					p.StartInfo = new ProcessStartInfo("/usr/bin/nmcli", "-t -f DHCP4 dev list iface " + name)
 					{
 						UseShellExecute = false,
 						RedirectStandardOutput = true
@@ -232,8 +232,7 @@ namespace NetworkInfo
 					p.WaitForExit(60000);
 				}
 
-				// Any nmcli output counts as DHCP; the query always names eth0, whatever adapter
-				// is passed in.
+				// Any nmcli output for the adapter counts as DHCP.
 				result = !String.IsNullOrEmpty(output);
 			}
 			else
