@@ -167,7 +167,7 @@ namespace NetworkInfo
 						// is read twice and only the second is used.
 						upTime.NextValue();
 						TimeSpan ts = TimeSpan.FromSeconds(upTime.NextValue());
-						uptime = string.Format("{0} days {1}:{2}", ts.Days, ts.Hours, ts.Minutes);
+						uptime = string.Format("{0} days {1}:{2:00}", ts.Days, ts.Hours, ts.Minutes);
 					}
 				}
 				else
