@@ -15,7 +15,7 @@ namespace FieldUtilities
                 // Platform is compared as an integer, so codes outside the enum's named members
                 // still count as Linux.
                 int p = (int)Environment.OSVersion.Platform;
-                return (p == 4) || (p == 6) || (p == 128);
+                return (p == (int)PlatformID.Unix) || (p == (int)PlatformID.MacOSX) || (p == 128);
             }
         }
 

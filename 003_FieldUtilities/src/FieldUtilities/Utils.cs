@@ -17,7 +17,7 @@ namespace FieldUtilities
                 int p = (int)System.Environment.OSVersion.Platform;
                 // PlatformID values 4 (Unix), 6 (MacOSX) and 128 (older Mono's Unix value) all
                 // count as Unix-like.
-                return (p == 4) || (p == 6) || (p == 128);
+                return (p == (int)PlatformID.Unix) || (p == (int)PlatformID.MacOSX) || (p == 128);
             }
         }
 
