@@ -73,7 +73,7 @@ namespace NetworkInfo
 
 				// Only the first argument is read; a value containing '=' is cut at the second '='
 				// because only keyValue[1] is used.
-				if (keyValue.Length >= 2 && keyValue.Length > 0 && keyValue[0].ToLower().Contains("originalpath"))
+				if (keyValue.Length >= 2 && keyValue[0].ToLower().Contains("originalpath"))
 				{
 					string filepath = keyValue[1];
 
