@@ -90,12 +90,12 @@ namespace FieldUtilities.Tests
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(leases));
                 File.WriteAllText(leases, $"lease {{\n  interface \"{adapter}\";\n  fixed-address 192.0.2.2;\n  option routers 192.0.2.1;\n}}\n");
-                string dhcp = RunReport();
+                string withLease = RunReport();
                 File.Delete(leases);
-                string statik = RunReport();
+                string withoutLease = RunReport();
 
-                Assert.Matches(@"Configuration \.+ : DHCP\n", FirstAdapter(dhcp));
-                Assert.Matches(@"Configuration \.+ : Static\n", FirstAdapter(statik));
+                Assert.Matches(@"Configuration \.+ : DHCP\n", FirstAdapter(withLease));
+                Assert.Matches(@"Configuration \.+ : Static\n", FirstAdapter(withoutLease));
             }
             finally
             {
